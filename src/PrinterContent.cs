@@ -113,7 +113,10 @@ namespace RenteRa
             get
             {
 
-                return "";
+                return "--------------------------------\\n" +
+                    "Printer test page\\n" +
+                    "If you can read this, the printer works.\\n" +
+                    "--------------------------------\\n\\n";
             }
         }
     }

@@ -32,6 +32,8 @@ namespace RenteRa.Tests
             {
                 socat.Kill();
                 socat.WaitForExit();
+                File.Delete(A);
+                File.Delete(B);
             }
         }
 

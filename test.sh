@@ -8,5 +8,4 @@ if ! command -v socat >/dev/null; then
 fi
 mkdir -p stubs/bin
 gcc -shared -fPIC -o stubs/bin/ptymodem.so stubs/ptymodem.c -ldl
-dotnet build src
 LD_PRELOAD="$PWD/stubs/bin/ptymodem.so" dotnet test tests/RenteRa.Tests

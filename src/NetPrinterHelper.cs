@@ -33,10 +33,20 @@ namespace RenteRa
             if (soket == null && model != null)
             {
                 //创建负责通讯的Socket
-                soket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 //获得要连接的远程服务器应用程序的IP地址 9000服务端端口号 
-                soket.Connect(IPAddress.Parse(model.IP), model.RemotePort);
+                try
+                {
+                    s.Connect(IPAddress.Parse(model.IP), model.RemotePort);
+                }
+                catch
+                {
+                    s.Dispose();
+                    throw;
+                }
+                // Only a connected socket is kept, so a failed connection leaves the field empty.
+                soket = s;
             }
             return soket;
         }
@@ -57,7 +67,7 @@ namespace RenteRa
             try
             {
                 // When the first send fails, the old socket is closed and a new connection is
-                // made, then the data is sent once more.
+                // made, then the data is sent once more, and that send's result is returned.
                 if (PrintNew(data) == false)
                 {
                     if (soket != null)
@@ -69,7 +79,7 @@ namespace RenteRa
                     // returning the closed socket.
                     soket = null;
                     soket = GetSoket();
-                    PrintNew(data);
+                    return PrintNew(data);
                 }
                 return true;
             }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RenteRa.Tests
@@ -48,9 +49,27 @@ namespace RenteRa.Tests
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             printer.Model = new M_NetPrinter { IP = "127.0.0.1", RemotePort = port };
+
+            // A printer that drops every connection unread fails the send and its retry.
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        listener.AcceptSocket().Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            Assert.False(printer.Print(new byte[16 << 20]));
+
+            listener.Stop();
             Assert.False(printer.Print(new byte[] { 0x1B, 0x40 }));
+            Assert.True(printer.Close());
         }
     }
 }

@@ -34,20 +34,21 @@ namespace RenteRa
             string QRData = string.Empty;
             string BarData = string.Empty;
             string _endContent = string.Empty;
+            string _midContent = string.Empty;
             List<byte> data = new List<byte>();
 
-            // The test is greater than zero, so a marker at position 0 is treated as absent, and
-            // that text is printed as plain text.
-            if (QrCodeStart > 0)     //二维码
+            if (QrCodeStart >= 0)     //二维码
             {
                 _showContent = _content.Substring(0, QrCodeStart);
                 // The QR marker is taken to be 15 characters long. For example, with markers at 10
                 // and 40, the data is characters 25 to 39.
                 QRData = _content.Substring(QrCodeStart + 15, QrCodeEnd - QrCodeStart - 15);
-                if (barCodeStart > 0)     //条形码
+                if (barCodeStart >= 0)     //条形码
                 {
-                    // The barcode marker is taken to be 16 characters long. Text after the last
-                    // barcode marker becomes the trailing text.
+                    // The barcode marker is taken to be 16 characters long. Text between the QR
+                    // code and the barcode is kept; text after the last barcode marker becomes
+                    // the trailing text.
+                    _midContent = _content.Substring(QrCodeEnd + 15, barCodeStart - QrCodeEnd - 15);
                     BarData = _content.Substring(barCodeStart + 16, barCodeEnd - barCodeStart - 16);
                     _endContent = _content.Substring(barCodeEnd + 16);
                 }
@@ -61,7 +62,7 @@ namespace RenteRa
             else
             {
                 QRData = null;
-                if (barCodeStart > 0)     //条形码
+                if (barCodeStart >= 0)     //条形码
                 {
                     _showContent = _content.Substring(0, barCodeStart);
                     BarData = _content.Substring(barCodeStart + 16, barCodeEnd - barCodeStart - 16);
@@ -84,13 +85,18 @@ namespace RenteRa
             }
 
             #region 二维码
-            // The output order is always leading text, QR code, barcode, then trailing text. Blank
-            // parts are skipped.
+            // The output order is always leading text, QR code, text between, barcode, then
+            // trailing text. Blank parts are skipped.
             if (!string.IsNullOrWhiteSpace(QRData))
             {
                 data.AddRange(BarCodes.GetQrCode(QRData, 0));
             }
             #endregion
+
+            if (!string.IsNullOrWhiteSpace(_midContent))
+            {
+                data.AddRange(_Encode.GetBytes(System.Text.RegularExpressions.Regex.Unescape(_midContent)));
+            }
 
             #region 条形码
             if (!string.IsNullOrWhiteSpace(BarData))

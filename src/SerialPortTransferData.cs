@@ -110,8 +110,9 @@ namespace RenteRa
                     _comPrint.PortName = strCom;
                     _comPrint.Open();
 
-                    // The task takes the shared token, so cancelling it before the task starts
+                    // Each start takes a new token, so cancelling it before the task starts
                     // leaves the task Canceled without running.
+                    _cts = new CancellationTokenSource();
                     _taskReceive = new Task(RunReceive, _cts.Token);
                     _taskReceive.Start();
                     isOk = true;
@@ -184,9 +185,9 @@ namespace RenteRa
                     CheckConnectOk(comPrint);
 
                     // Only the received port's CTS and DSR states are carried over, as the printer
-                    // port's RTS and DTR, so the sender sees the printer's readiness through the
+                    // port's RTS and DTR, so the printer sees the sender's readiness through the
                     // relay.
-                    if (com.RtsEnable != _comPrint.CtsHolding)
+                    if (comPrint.RtsEnable != com.CtsHolding)
                     {
                         comPrint.RtsEnable = com.CtsHolding;
                     }
@@ -218,9 +219,13 @@ namespace RenteRa
                     }
 
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    LogHelper.Log.Fatal($"{this.GetType().Namespace}.{this.GetType().Name}发生异常:", ex);
+                }
 
-                Thread.Sleep(_delaySpan);
+                // Cancellation ends the wait at once, so Stop sees the loop finish.
+                token.WaitHandle.WaitOne(_delaySpan);
             }
         }
         /// <summary>
@@ -301,7 +306,7 @@ namespace RenteRa
                             isOk = true;
                             break;
                         }
-                        if (_taskReceive.Status == TaskStatus.Canceled)
+                        if (_taskReceive.IsCompleted)
                         {
                             isOk = true;
                             break;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -80,10 +81,30 @@ namespace RenteRa.Tests
                     Assert.True(relay.WriteByte("typed\\n", Encoding.UTF8));
                     Assert.Equal("typed\n", Read(printerEnd, 6));
 
-                    relay.Stop();
+                    Assert.True(relay.Stop());
                     Assert.True(SpinWait.SpinUntil(() => !IsOpenHere(receiving.A) && !IsOpenHere(printer.A), 3000));
+
+                    Assert.True(relay.Start());
+                    File.AppendAllText(receiving.B, "again\n");
+                    Assert.Equal("again\n", Read(printerEnd, 6));
+                    Assert.True(relay.Stop());
                 }
             }
+        }
+
+        private delegate int Ioctl(int fd, ulong request, ref int bits);
+
+        /// <summary>
+        /// Sets CTS (TIOCMBIS) on this process's descriptor of the port, through the preloaded stand-in.
+        /// </summary>
+        private static void RaiseCts(string port)
+        {
+            string device = new FileInfo(port).ResolveLinkTarget(true).FullName;
+            string fd = Directory.GetFiles("/proc/self/fd").First(f => new FileInfo(f).LinkTarget == device);
+            IntPtr stub = NativeLibrary.Load(Environment.GetEnvironmentVariable("LD_PRELOAD"));
+            Ioctl ioctl = Marshal.GetDelegateForFunctionPointer<Ioctl>(NativeLibrary.GetExport(stub, "ioctl"));
+            int cts = 0x020;
+            Assert.Equal(0, ioctl(int.Parse(Path.GetFileName(fd)), 0x5416, ref cts));
         }
 
         [Fact]
@@ -94,16 +115,21 @@ namespace RenteRa.Tests
             {
                 SerialPortTransferData relay = Start(receiving, printer);
                 ManualResetEventSlim received = new ManualResetEventSlim();
+                SerialPort printerPort = null;
                 relay.ReceiveByteEvent += (byte[] bt, SerialPort o, out bool isHandled) =>
                 {
                     isHandled = false;
+                    printerPort = o;
                     received.Set();
                 };
                 Assert.True(relay.Start());
                 using (FileStream printerEnd = new FileStream(printer.B, FileMode.Open, FileAccess.Read))
                 {
+                    RaiseCts(receiving.A);
                     File.AppendAllText(receiving.B, "dropped\n");
                     Assert.True(received.Wait(5000));
+                    // The sender's CTS at the receiving port is carried over as the printer port's RTS.
+                    Assert.True(SpinWait.SpinUntil(() => printerPort.RtsEnable, 3000));
 
                     relay.WriteByte("kept\\n", Encoding.UTF8);
                     Assert.Equal("kept\n", Read(printerEnd, 5));

@@ -46,9 +46,9 @@ namespace RenteRa
                 if (barCodeStart >= 0)     //条形码
                 {
                     // The barcode marker is taken to be 16 characters long. Text between the QR
-                    // code and the barcode is kept; text after the last barcode marker becomes
-                    // the trailing text.
-                    _midContent = _content.Substring(QrCodeEnd + 15, barCodeStart - QrCodeEnd - 15);
+                    // code and a barcode after it is kept; text after the last barcode marker
+                    // becomes the trailing text.
+                    _midContent = _content.Substring(QrCodeEnd + 15, Math.Max(0, barCodeStart - QrCodeEnd - 15));
                     BarData = _content.Substring(barCodeStart + 16, barCodeEnd - barCodeStart - 16);
                     _endContent = _content.Substring(barCodeEnd + 16);
                 }

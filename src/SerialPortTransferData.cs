@@ -311,11 +311,6 @@ namespace RenteRa
                             isOk = true;
                             break;
                         }
-                        if (_taskReceive.Status == TaskStatus.Faulted)
-                        {
-                            isOk = true;
-                            break;
-                        }
 
                         Thread.Sleep(10);
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
@@ -59,10 +60,15 @@ namespace RenteRa.Tests
             return Encoding.UTF8.GetString(read.Result);
         }
 
-        private static bool IsOpenHere(string port)
+        private static IEnumerable<string> DescriptorsHere(string port)
         {
             string device = new FileInfo(port).ResolveLinkTarget(true).FullName;
-            return Directory.GetFiles("/proc/self/fd").Any(fd => new FileInfo(fd).LinkTarget == device);
+            return Directory.GetFiles("/proc/self/fd").Where(fd => new FileInfo(fd).LinkTarget == device);
+        }
+
+        private static bool IsOpenHere(string port)
+        {
+            return DescriptorsHere(port).Any();
         }
 
         [Fact]
@@ -99,8 +105,7 @@ namespace RenteRa.Tests
         /// </summary>
         private static void RaiseCts(string port)
         {
-            string device = new FileInfo(port).ResolveLinkTarget(true).FullName;
-            string fd = Directory.GetFiles("/proc/self/fd").First(f => new FileInfo(f).LinkTarget == device);
+            string fd = DescriptorsHere(port).First();
             IntPtr stub = NativeLibrary.Load(Environment.GetEnvironmentVariable("LD_PRELOAD"));
             Ioctl ioctl = Marshal.GetDelegateForFunctionPointer<Ioctl>(NativeLibrary.GetExport(stub, "ioctl"));
             int cts = 0x020;

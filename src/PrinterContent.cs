@@ -22,7 +22,7 @@ namespace RenteRa
         {
             // The text goes through the system default encoding and back through the target
             // encoding, so later GetBytes calls give that encoding's bytes.
-            _content = (string)_Encode.GetString(System.Text.Encoding.Default.GetBytes(_content));
+            _content = _Encode.GetString(System.Text.Encoding.Default.GetBytes(_content));
 
             // The first and last occurrences of each marker bound the code data, so the data sits
             // between a pair of identical markers.

@@ -13,7 +13,7 @@ namespace RenteRa
 
         private M_NetPrinter model = null;
 
-        private object m;
+        private object modelValue;
 
         public bool Open()
         {
@@ -149,7 +149,7 @@ namespace RenteRa
         {
             get
             {
-                return m;
+                return modelValue;
             }
             set
             {
@@ -163,7 +163,7 @@ namespace RenteRa
                 {
                     throw new System.Exception("");
                 }
-                m = value;
+                modelValue = value;
             }
         }
 

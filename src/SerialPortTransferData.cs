@@ -93,16 +93,16 @@ namespace RenteRa
 
             try
             {
-                string ip = GlobalStatic.Ins.TransPrinterIPOrCom;//接收数据的串口号
+                string strTransCom = GlobalStatic.Ins.TransPrinterIPOrCom;//接收数据的串口号
                 string strCom = GlobalStatic.Ins.LPTNumber;//打印机打印数据的串口号
                 int baudrate = GlobalStatic.Ins.TransBaurateOrPort;//接收数据的串口波特率
                 int printBaudrate = GlobalStatic.Ins.PrinterPort;//打印机打印数据的串口波特率
 
-                if (!string.IsNullOrWhiteSpace(ip) && !string.IsNullOrWhiteSpace(strCom))
+                if (!string.IsNullOrWhiteSpace(strTransCom) && !string.IsNullOrWhiteSpace(strCom))
                 {
                     _com = new SerialPort();
                     _com.BaudRate = baudrate;
-                    _com.PortName = ip;
+                    _com.PortName = strTransCom;
                     _com.Open();
 
                     _comPrint = new SerialPort();
